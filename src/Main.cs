@@ -6,9 +6,6 @@ using System.Net.Sockets;
 using System.Net;
 using System.Text;
 using UnityEngine;
-using UnityEngine.SceneManagement;
-using UnityEngine.UI;
-using ADOFAI;
 using TMPro;
 using UnityModManagerNet;
 using UnityEngine.EventSystems;
@@ -17,7 +14,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using static UnityModManagerNet.UnityModManager;
 using System.Text.RegularExpressions;
-using UnityEngine.Internal;
 
 public class Main
 {
