@@ -263,9 +263,9 @@ public class Main
             GUILayout.BeginHorizontal();
             if (GUILayout.Button("Contect", GUILayout.Width(160)))
             {
-                // Each press builds a new wrapper from the current ip and port fields;
-                // IPAddress.Parse throws on text that is not a literal address, and the previous
-                // client is replaced without being closed.
+                // Each press closes the previous client and builds a new wrapper from the current
+                // ip and port fields; IPAddress.Parse throws on text that is not a literal address.
+                udpClient.Close();
                 udpClient = new UdpClientWrapper(ip, port);
                 udpClient.Start();
                 // Announces this player with a reset value so peers show NaN until the first hit
