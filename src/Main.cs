@@ -87,11 +87,11 @@ public class Main
         {
             if (scrController.instance != null) {
                 // percentXAcc is a 0–1 fraction; 0.98765 becomes 98.77 after scaling and rounding
-                // to two places.
-                Main.UserXAs[0].text = $"XA · {Math.Round(scrController.instance.mistakesManager.percentXAcc * 100d, 2)}%";
+                // to two places, in decimal and away from zero, as a double rounds it to 98.76.
+                Main.UserXAs[0].text = $"XA · {(double)Math.Round((decimal)scrController.instance.mistakesManager.percentXAcc * 100, 2, MidpointRounding.AwayFromZero)}%";
                 // The name is sent as entered, so a name containing a colon breaks the three-field
                 // format on the receiving side.
-                Main.udpClient.Send(Main.UserNamest[0] + ":x:" + Math.Round(scrController.instance.mistakesManager.percentXAcc * 100d, 2));
+                Main.udpClient.Send(Main.UserNamest[0] + ":x:" + (double)Math.Round((decimal)scrController.instance.mistakesManager.percentXAcc * 100, 2, MidpointRounding.AwayFromZero));
             }
         }
     }
