@@ -91,7 +91,7 @@ public class JobTests : IDisposable
     public void Enabling_without_the_bundle_logs_it_and_shows_no_panel()
     {
         mod.OnToggle(mod, false);
-        ModEntry empty = new ModEntry { Info = mod.Info, Path = Directory.CreateTempSubdirectory().FullName + "/", Logger = mod.Logger };
+        ModEntry empty = new ModEntry { Info = mod.Info, Path = AppContext.BaseDirectory + "missing/", Logger = mod.Logger };
         TextWriter console = Console.Out;
         StringWriter log = new StringWriter();
         Console.SetOut(log);
