@@ -14,6 +14,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using static UnityModManagerNet.UnityModManager;
 using System.Text.RegularExpressions;
+using System.Collections.Concurrent;
 
 public class Main
 {
@@ -55,6 +56,11 @@ public class Main
     /// replaces it with a connected one.
     /// </summary>
     static UdpClientWrapper udpClient = new UdpClientWrapper(ip, port);
+    /// <summary>
+    /// Datagrams from the receive thread, parsed on the main thread in OnUpdate since Unity UI
+    /// text can only be set there.
+    /// </summary>
+    public static ConcurrentQueue<string> Received = new ConcurrentQueue<string>();
     public class Drag : MonoBehaviour, IDragHandler
     {
         void IDragHandler.OnDrag(PointerEventData eventData)
@@ -335,6 +341,10 @@ public class Main
         };
         modEntry.OnUpdate = (entry, deltatime) =>
         {
+            while (Received.TryDequeue(out string message))
+            {
+                ParseString(message);
+            }
             for (int i = 1; i < UsersVar; i++)
             {
                 // Remote labels are rebuilt every frame from the editable names, while the local
@@ -419,8 +429,8 @@ public class Main
 }
 
 /// <summary>
-/// Wraps one UdpClient bound to a single relay endpoint; received datagrams are parsed on a
-/// background thread rather than the Unity main thread.
+/// Wraps one UdpClient bound to a single relay endpoint; received datagrams are read on a
+/// background thread and queued for the Unity main thread.
 /// </summary>
 internal class UdpClientWrapper
 {
@@ -473,9 +483,9 @@ internal class UdpClientWrapper
                 // socket, which throws here and is logged before the loop sees receiving is false.
                 byte[] data = udpClient.Receive(ref remoteEndPoint);
                 string message = Encoding.UTF8.GetString(data);
-                // This runs on the receive thread, so the panel text writes inside ParseString
-                // happen off the Unity main thread.
-                Main.ParseString(message);
+                // This runs on the receive thread, so the message is handed to the main thread,
+                // which parses it in OnUpdate.
+                Main.Received.Enqueue(message);
                 MessageReceived?.Invoke(message, remoteEndPoint);
             }
             catch (Exception e)

@@ -70,11 +70,15 @@ public class JobTests : IDisposable
 
     void Send(IPEndPoint client, string message) => peer.Send(Encoding.UTF8.GetBytes(message), message.Length, client);
 
-    static void Until(Func<bool> done)
+    /// <summary>Runs frames until done holds, for two seconds at most.</summary>
+    void Until(Func<bool> done)
     {
         bool ok = false;
         for (int i = 0; i < 200 && !(ok = done()); i++)
+        {
             Thread.Sleep(10);
+            mod.OnUpdate(mod, 0.016f);
+        }
         Assert.True(ok);
     }
 
@@ -140,6 +144,7 @@ public class JobTests : IDisposable
         Send(first, "alice:x:50");
         Send(second, "alice:x:50");
         Thread.Sleep(300);
+        Gui();
         Assert.Equal("XA · NaN%", Text(1, 2));
     }
 
@@ -250,6 +255,7 @@ public class JobTests : IDisposable
         Assert.Equal("toggle: START? = False", GUILayout.controls[Tick]);
         Send(client, "bob:play:p");
         Thread.Sleep(300);
+        Gui();
         Assert.False(level.ValidInputWasTriggered());
     }
 }

@@ -227,6 +227,13 @@ namespace TMPro
 {
     public class TextMeshProUGUI : UnityEngine.Behaviour
     {
-        public string text { get; set; }
+        // As in the engine, a text is set only on the thread that made it, the main thread.
+        readonly int thread = Environment.CurrentManagedThreadId;
+        string shown;
+        public string text
+        {
+            get => shown;
+            set => shown = thread == Environment.CurrentManagedThreadId ? value : throw new InvalidOperationException("set_text can only be called from the main thread.");
+        }
     }
 }
