@@ -202,14 +202,14 @@ public class Main
                 {
                     Logger.Error("Object Create Fail: " + e);
                 }
-                for (int i = 1; i < UsersVar; i++)
+                for (int i = 1; i < Users.Length; i++)
                 {
                     try
                     {
                         Users[i] = GameObject.Instantiate(asset.LoadAsset<GameObject>("Canvas"));
                         Users[i].transform.GetChild(0).gameObject.AddComponent<Main.Drag>();
                         GameObject.DontDestroyOnLoad(Users[i]);
-                        Users[i].SetActive(true);
+                        Users[i].SetActive(i < UsersVar);
                         UserX[i] = 0.5f;
                         UserY[i] = 0.5f;
                         UserNames[i] = Users[i].transform.GetChild(0).GetChild(1).GetComponent<TextMeshProUGUI>();
@@ -233,9 +233,10 @@ public class Main
                 harmony?.UnpatchAll(modEntry.Info.Id);
                 try
                 {
-                    // Destroying runs over UsersVar, so panels beyond the current slider value are
-                    // left alive.
-                    for (int i = UsersVar - 1; i >= 0; i--)
+                    // Every slot is destroyed, hidden ones too, since the bundle they were made
+                    // from is unloaded next; enabling makes all of them again, those at and above
+                    // the slider hidden.
+                    for (int i = Users.Length - 1; i >= 0; i--)
                     {
                         GameObject.Destroy(Users[i]);
                     }
@@ -270,13 +271,21 @@ public class Main
             if (GUILayout.Button("Contect", GUILayout.Width(160)))
             {
                 // Each press closes the previous client and builds a new wrapper from the current
-                // ip and port fields; IPAddress.Parse throws on text that is not a literal address.
-                udpClient.Close();
-                udpClient = new UdpClientWrapper(ip, port);
-                udpClient.Start();
-                // Announces this player with a reset value so peers show NaN until the first hit
-                // arrives.
-                udpClient.Send(UserNamest[0] + ":x:n");
+                // ip and port fields; IPAddress.Parse throws on text that is not a literal address,
+                // which is logged so the rest of the window is still drawn.
+                try
+                {
+                    udpClient.Close();
+                    udpClient = new UdpClientWrapper(ip, port);
+                    udpClient.Start();
+                    // Announces this player with a reset value so peers show NaN until the first hit
+                    // arrives.
+                    udpClient.Send(UserNamest[0] + ":x:n");
+                }
+                catch (Exception e)
+                {
+                    Logger.Error("Connect Fail: " + e);
+                }
             }
             ip = GUILayout.TextField(ip, GUILayout.Width(360));
             // TryParse keeps the previous port when the field is empty or not a number.
