@@ -9,7 +9,6 @@ using UnityEngine;
 using TMPro;
 using UnityModManagerNet;
 using UnityEngine.EventSystems;
-using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using static UnityModManagerNet.UnityModManager;
@@ -27,16 +26,14 @@ public class Main
 
         try
         {
-            AssetBundle assets = AssetBundle.LoadFromFile(filepath);
-            return assets;
+            return AssetBundle.LoadFromFile(filepath);
         }
         catch (Exception ex)
         {
 
             Logger.Error("Error loading asset bundle " + modPath);
             Logger.Error(ex.Message);
-            AssetBundle assets = AssetBundle.LoadFromFile(filepath);
-            return assets;
+            return AssetBundle.LoadFromFile(filepath);
         }
     }
     public static AssetBundle asset;
@@ -323,10 +320,10 @@ public class Main
             }
             GUILayout.BeginHorizontal();
             GUILayout.Label("U:" + UsersVar.ToString(), GUILayout.Width(40));
-            UsersVar = (int)GUILayout.HorizontalSlider(UsersVar, 1, 100);
+            UsersVar = (int)GUILayout.HorizontalSlider(UsersVar, 1, Users.Length);
             GUILayout.EndHorizontal();
             // Slot 0 is always kept visible; only remote slots follow the count slider.
-            for (int i = 1; i < 100; i++)
+            for (int i = 1; i < Users.Length; i++)
             {
                 Users[i].SetActive(i < UsersVar);
             }
