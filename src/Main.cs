@@ -393,31 +393,31 @@ public class Main
     }
     public static bool ParseString(string input)
     {
-        string str1;
-        string str2;
-        string str3;
+        string name;
+        string kind;
+        string value;
         // Messages are "name:kind:value" with exactly three non-empty, colon-free fields; anything
         // else fails the match and every group comes back empty, so neither branch below fires.
-        Match match = Regex.Match(input, @"^(?<str1>[^:]+):(?<str2>[^:]+):(?<str3>[^:]+)$");
-        str1 = match.Groups["str1"].Value;
-        str2 = match.Groups["str2"].Value;
-        str3 = match.Groups["str3"].Value;
-        if (str2 == "x")
+        Match match = Regex.Match(input, @"^(?<name>[^:]+):(?<kind>[^:]+):(?<value>[^:]+)$");
+        name = match.Groups["name"].Value;
+        kind = match.Groups["kind"].Value;
+        value = match.Groups["value"].Value;
+        if (kind == "x")
         {
             for (int i = 0; i < UsersVar; i++)
             {
                 // Matching is by display name, so two slots with the same name both update; an
                 // empty name only matches a sender whose name field is also empty, which the regex
                 // never allows.
-                if (UserNamest[i] == str1)    
+                if (UserNamest[i] == name)    
                 {
-                    if (str3 == "n")
+                    if (value == "n")
                     {
                         UserXAs[i].text = "XA · NaN%";
                     }
                     else
                     {
-                        UserXAs[i].text = "XA · " + str3+"%";
+                        UserXAs[i].text = "XA · " + value+"%";
                     }
                 }
             }
@@ -425,7 +425,7 @@ public class Main
         }
         // Any peer's "play:p" reaches every listener, including the sender itself if the relay
         // echoes it back.
-        if (str2 == "play" && str3 == "p")
+        if (kind == "play" && value == "p")
         {
             Startplay();
         }
