@@ -47,7 +47,7 @@ public class Main
     public static string ip = "127.0.0.1";
     public static int port = 33020;
     public static bool startplay = false;
-    public static bool dontplay2 = false;
+    public static bool startOnPlay = false;
     /// <summary>
     /// This first client is created but never started, so sends from it go nowhere until "Contect"
     /// replaces it with a connected one.
@@ -263,7 +263,7 @@ public class Main
                     udpClient.Send(UserNamest[0] + ":play:p");
                 }
             }
-            dontplay2 = GUILayout.Toggle(dontplay2, "START?");
+            startOnPlay = GUILayout.Toggle(startOnPlay, "START?");
             GUILayout.BeginHorizontal();
             if (GUILayout.Button("Contect", GUILayout.Width(160)))
             {
@@ -364,10 +364,10 @@ public class Main
     {
         // Only players who ticked "START?" react, and the tick is cleared so one play message
         // triggers at most one start.
-        if (scrController.instance != null && dontplay2)
+        if (scrController.instance != null && startOnPlay)
         {
 
-            dontplay2 = false;
+            startOnPlay = false;
             Logger.Log("시작!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!");
             // The flag is set on a thread-pool thread after the delay; the next
             // ValidInputWasTriggered call consumes it. With the default of zero seconds it is set
