@@ -43,7 +43,7 @@ public class Main
     public static TextMeshProUGUI[] UserXAs = new TextMeshProUGUI[100];
     public static float[] UserX = new float[100];
     public static float[] UserY = new float[100];
-    public static int UsersVar = 100;
+    public static int ShownUsers = 100;
     public static string ip = "127.0.0.1";
     public static int port = 33020;
     public static bool startplay = false;
@@ -64,7 +64,7 @@ public class Main
         {
             Vector2 offset = eventData.delta;
             // 캔버스 내부의 모든 꾸미지 객체 가져오기
-            for (int i = 0; i < UsersVar; i++)
+            for (int i = 0; i < ShownUsers; i++)
             {
                 // 오브젝트 Transform을 RectTransform으로 변환
                 RectTransform rt = Users[i].transform.GetChild(0) as RectTransform;
@@ -206,7 +206,7 @@ public class Main
                         Users[i] = GameObject.Instantiate(asset.LoadAsset<GameObject>("Canvas"));
                         Users[i].transform.GetChild(0).gameObject.AddComponent<Main.Drag>();
                         GameObject.DontDestroyOnLoad(Users[i]);
-                        Users[i].SetActive(i < UsersVar);
+                        Users[i].SetActive(i < ShownUsers);
                         UserX[i] = 0.5f;
                         UserY[i] = 0.5f;
                         UserNames[i] = Users[i].transform.GetChild(0).GetChild(1).GetComponent<TextMeshProUGUI>();
@@ -319,15 +319,15 @@ public class Main
                 Users[0].transform.GetChild(0).position = new Vector2(UserX[0] * UnityEngine.Screen.width, UserY[0] * UnityEngine.Screen.height);
             }
             GUILayout.BeginHorizontal();
-            GUILayout.Label("U:" + UsersVar.ToString(), GUILayout.Width(40));
-            UsersVar = (int)GUILayout.HorizontalSlider(UsersVar, 1, Users.Length);
+            GUILayout.Label("U:" + ShownUsers.ToString(), GUILayout.Width(40));
+            ShownUsers = (int)GUILayout.HorizontalSlider(ShownUsers, 1, Users.Length);
             GUILayout.EndHorizontal();
             // Slot 0 is always kept visible; only remote slots follow the count slider.
             for (int i = 1; i < Users.Length; i++)
             {
-                Users[i].SetActive(i < UsersVar);
+                Users[i].SetActive(i < ShownUsers);
             }
-            for (int i = 1; i < UsersVar; i++)
+            for (int i = 1; i < ShownUsers; i++)
             {
                 GUILayout.BeginHorizontal();
                 GUILayout.Label("Vs"+i.ToString()+": ", GUILayout.Width(60));
@@ -351,7 +351,7 @@ public class Main
             {
                 ParseString(message);
             }
-            for (int i = 1; i < UsersVar; i++)
+            for (int i = 1; i < ShownUsers; i++)
             {
                 // Remote labels are rebuilt every frame from the editable names, while the local
                 // label only updates on "Apply".
@@ -404,7 +404,7 @@ public class Main
         value = match.Groups["value"].Value;
         if (kind == "x")
         {
-            for (int i = 0; i < UsersVar; i++)
+            for (int i = 0; i < ShownUsers; i++)
             {
                 // Matching is by display name, so two slots with the same name both update; an
                 // empty name only matches a sender whose name field is also empty, which the regex

@@ -29,7 +29,7 @@ public class JobTests : IDisposable
     public JobTests()
     {
         peer.Client.ReceiveTimeout = 2000;
-        Main.UsersVar = 100;
+        Main.ShownUsers = 100;
         scrController.instance = null;
         mod.OnToggle(mod, true);
     }
