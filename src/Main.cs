@@ -83,7 +83,7 @@ public class Main
 
     }
     [HarmonyPatch(typeof(scrController), "Hit")]
-    public class Hit
+    public class HitPatch
     {
         // Hit 메서드 실행 후에 추적
         public static void Postfix()
